@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+
+namespace LicznikMigawki {
+
+    internal static class PtpWinUsb {
+        const byte IN = 0x81, OUT = 0x02;
+        static uint tid = 0;
+
+        static byte[] Container(ushort type, ushort code, uint t, byte[] payload) {
+            byte[] c = new byte[12 + payload.Length];
+            BitConverter.GetBytes(c.Length).CopyTo(c, 0);
+            BitConverter.GetBytes(type).CopyTo(c, 4);
+            BitConverter.GetBytes(code).CopyTo(c, 6);
+            BitConverter.GetBytes(t).CopyTo(c, 8);
+            payload.CopyTo(c, 12);
+            return c;
+        }
+
+        public static ushort Cmd(WinUsb u, ushort code, uint[] prm, byte[] dataOut) {
+            u.Timeout(IN, 5000);
+            tid++;
+            byte[] params_ = new byte[prm.Length * 4];
+            for (int i = 0; i < prm.Length; i++) BitConverter.GetBytes(prm[i]).CopyTo(params_, 4 * i);
+            u.Write(OUT, Container(1, code, tid, params_));
+            if (dataOut != null) u.Write(OUT, Container(2, code, tid, dataOut));
+            for (;;) {
+                byte[] buf = u.Read(IN, 512);
+                if (buf.Length < 12) throw new Exception("za krótka odpowiedź PTP");
+                if (BitConverter.ToUInt16(buf, 4) == 3) return BitConverter.ToUInt16(buf, 6);
+            }
+        }
+    }
+}
