@@ -26,8 +26,12 @@ namespace LicznikMigawki {
             if (dataOut != null) u.Write(OUT, Container(2, code, tid, dataOut));
             for (;;) {
                 byte[] buf = u.Read(IN, 512);
+                if (buf.Length == 0) continue;          // pakiet zerowej długości kończy fazę danych
                 if (buf.Length < 12) throw new Exception("za krótka odpowiedź PTP");
                 if (BitConverter.ToUInt16(buf, 4) == 3) return BitConverter.ToUInt16(buf, 6);
+                // reszta kontenera danych przychodzi w kolejnych pakietach
+                for (long left = BitConverter.ToUInt32(buf, 0) - buf.Length; left > 0; left -= buf.Length)
+                    if ((buf = u.Read(IN, 512)).Length == 0) break;
             }
         }
     }

@@ -360,10 +360,10 @@ namespace LicznikMigawki
                 uint r;
                 try
                 {
-                    r = w.Read(GetDeviceInfo, out d);
-                    log("GetDeviceInfo: " + H(r) + ", " + (d != null ? d.Length : 0) + " B");
                     DeviceSerial = ""; DeviceModel = ""; Lost = false; TotalShoot = null; ProcSerial = ""; MonValues = null; MonCount = null;
                     MonAddr = 0x1015;
+                    r = w.Read(GetDeviceInfo, out d);
+                    log("GetDeviceInfo: " + H(r) + ", " + (d != null ? d.Length : 0) + " B");
                     string[] di = ParseDeviceInfo(d);
                     if (di != null) { DeviceSerial = SerialFromDeviceInfo(di[3]); DeviceModel = (di[1] ?? "").Trim(); log("Dane urządzenia: " + di[0] + " | " + di[1] + " | firmware " + di[2] + " | SN " + di[3]); }
                 }

@@ -51,6 +51,19 @@ namespace LicznikMigawki.Tests {
         }
 
         [Fact]
+        public void PtpCommandReadsDataLongerThanOnePacket() {
+            Camera("Canon EOS 400D", "3110");
+            byte[] req = new byte[70];
+            System.Text.Encoding.ASCII.GetBytes("MonReadAndGetData").CopyTo(req, 0);
+            BitConverter.GetBytes(1020).CopyTo(req, 66);
+            using (WinUsb u = new WinUsb(Only().Path)) {
+                PtpWinUsb.Cmd(u, 0x9052, new uint[] { 0, 1 }, req);
+                Assert.Equal(0x2001, PtpWinUsb.Cmd(u, 0x9053, new uint[] { 0, 0, 1 }, null));
+                Assert.Equal(0x2001, PtpWinUsb.Cmd(u, 0x1002, new uint[] { 1 }, null));
+            }
+        }
+
+        [Fact]
         public void Eos1DMarkIIIReadByFaProcedures() {
             Camera("Canon EOS-1D Mark III", "3144", null, "dcp");
             Assert.Equal("Canon EOS-1D Mark III: licznik migawki 12345, numer seryjny 87654321", Read());
