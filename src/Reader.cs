@@ -127,7 +127,7 @@ namespace LicznikMigawki
             s = s.Trim();
             string t = s.TrimStart('0');
             if (s.Length < 16 || t.Length == 0 || t.Length > 8) return "";
-            try { uint u = Convert.ToUInt32(t, 16); return u.ToString(); }
+            try { return Convert.ToUInt32(t, 16).ToString(); }
             catch { return ""; }
         }
 
@@ -316,8 +316,7 @@ namespace LicznikMigawki
                 catch (PtpError e) { log(e.Message + ", próbuję dalej"); }
                 try { Proc(w, "InitializeAdjustmentFunction", log); }
                 catch (PtpError e) { log(e.Message + ", próbuję dalej"); }
-                uint ts = Proc(w, "GetTotalShootCount", log);
-                TotalShoot = ts;
+                TotalShoot = Proc(w, "GetTotalShootCount", log);
 
                 // Dane o aparacie w XML: procedura GetCameraInformationData, potem odczyt GetProcData.
                 try

@@ -118,7 +118,7 @@ namespace LicznikMigawki
                 for (uint i = 0; i < n; i++)
                 {
                     PropVariant pv = new PropVariant();
-                    if (coll.GetAt(i, ref pv) >= 0) par.Add((uint)(IntPtr)pv.p);
+                    if (coll.GetAt(i, ref pv) >= 0) par.Add((uint)pv.p);
                 }
             }
             LastParams = par.ToArray();
@@ -146,7 +146,7 @@ namespace LicznikMigawki
             List<byte> all = new List<byte>();
             while ((ulong)all.Count < total)
             {
-                uint want = (uint)Math.Min((ulong)optimal, total - (ulong)all.Count);
+                uint want = (uint)Math.Min(optimal, total - (ulong)all.Count);
                 IPortableDeviceValues r = Send(CMD_READ_DATA,
                     delegate(IPortableDeviceValues p)
                     {
