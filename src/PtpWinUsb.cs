@@ -17,12 +17,12 @@ namespace LicznikMigawki {
             return c;
         }
 
-        public static ushort Cmd(WinUsb u, ushort code, uint[] prm, byte[] dataOut) {
+        public static ushort Cmd(WinUsb u, ushort code, uint[] args, byte[] dataOut) {
             u.Timeout(IN, 5000);
             tid++;
-            byte[] params_ = new byte[prm.Length * 4];
-            for (int i = 0; i < prm.Length; i++) BitConverter.GetBytes(prm[i]).CopyTo(params_, 4 * i);
-            u.Write(OUT, Container(1, code, tid, params_));
+            byte[] prm = new byte[args.Length * 4];
+            for (int i = 0; i < args.Length; i++) BitConverter.GetBytes(args[i]).CopyTo(prm, 4 * i);
+            u.Write(OUT, Container(1, code, tid, prm));
             if (dataOut != null) u.Write(OUT, Container(2, code, tid, dataOut));
             for (;;) {
                 byte[] buf = u.Read(IN, 512);
