@@ -323,10 +323,10 @@ namespace LicznikMigawki
                 {
                     Proc(w, "GetCameraInformationData", log);
                     byte[] xb;
-                    uint ired = w.Read(GetProcData, out xb,
+                    uint r = w.Read(GetProcData, out xb,
                         0x494D4143 /* CAMI */, 0x444F464E /* NFOD */, 0x00415441 /* ATA */, 0, 0);
                     string xml = Encoding.UTF8.GetString(xb ?? new byte[0]).TrimEnd((char)0);
-                    log("CAMINFODATA: " + H(ired) + ", " + xml.Length + " znaków");
+                    log("CAMINFODATA: " + H(r) + ", " + xml.Length + " znaków");
                     log(xml);
                     Match tm = Regex.Match(xml, @"<TotalShoot>(\d+)</TotalShoot>");
                     if (tm.Success) TotalShoot = uint.Parse(tm.Groups[1].Value);
